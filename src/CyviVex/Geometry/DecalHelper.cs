@@ -26,7 +26,7 @@ namespace CyviVex.Geometry
         {
             component = new Component();
             component.Name = element.Name;
-            component.CategoryId = (long)BuiltInCategory.OST_GenericModel;
+            component.CategoryId = (int)BuiltInCategory.OST_GenericModel;
             component.CategoryName = "Generic Models";
 
             var geometryElement = element.get_Geometry(new Options { ComputeReferences = true, IncludeNonVisibleObjects = false, View = view });

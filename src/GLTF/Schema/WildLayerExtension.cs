@@ -14,6 +14,7 @@ namespace GLTF.Schema
         public List<Layer> layers;
         public bool isGlobal;
         public const string version = "0.1";
+        public const string EXTENSION_NAME = WildLayerExtensionFactory.EXTENSION_NAME;
         /// <summary>
         /// -1 means no layer is assigned.
         /// </summary>

@@ -11,7 +11,7 @@ namespace Revit.ES.Extension.ElementExtensions
         /// Converts the object through its schema and writes it to the element. This must run
         /// inside an open transaction, and it replaces any entity of the same schema.
         /// </summary>
-        public static void SetEntity(this Element element, IRevitEntity revitEntity)
+        public static void SetEntity<TRevitEntity>(this Element element, TRevitEntity revitEntity) where TRevitEntity : class, IRevitEntity
         {
             var schemaCreator = new SchemaCreator();
             IEntityConverter converter = new EntityConverter(schemaCreator);

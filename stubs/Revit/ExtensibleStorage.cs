@@ -1,0 +1,167 @@
+// Stand-in for the Revit API (Autodesk.Revit.DB.ExtensibleStorage): schemas registered in memory and entities kept on elements, with Revit's names.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB.ExtensibleStorage;
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    public enum ContainerType { Simple, Array, Map }
+
+    public class Field
+    {
+        internal Field(FieldBuilder builder, Schema schema)
+        {
+            FieldName = builder.Name;
+            ContainerType = builder.ContainerType;
+            KeyType = builder.KeyType;
+            ValueType = builder.ValueType;
+            SubSchemaGUID = builder.SubSchemaGUID;
+            Documentation = builder.Documentation;
+            Schema = schema;
+        }
+
+        public string FieldName { get; }
+        public ContainerType ContainerType { get; }
+        public Type KeyType { get; }
+        public Type ValueType { get; }
+        public Guid SubSchemaGUID { get; }
+        public string Documentation { get; }
+        public Schema Schema { get; }
+        public Schema SubSchema => Schema.Lookup(SubSchemaGUID);
+    }
+
+    public class FieldBuilder
+    {
+        internal FieldBuilder(string name, ContainerType containerType, Type keyType, Type valueType)
+        {
+            Name = name;
+            ContainerType = containerType;
+            KeyType = keyType;
+            ValueType = valueType;
+        }
+
+        internal string Name { get; }
+        internal ContainerType ContainerType { get; }
+        internal Type KeyType { get; }
+        internal Type ValueType { get; }
+        internal Guid SubSchemaGUID { get; private set; }
+        internal string Documentation { get; private set; }
+
+        public FieldBuilder SetDocumentation(string documentation) { Documentation = documentation; return this; }
+        public FieldBuilder SetSubSchemaGUID(Guid guid) { SubSchemaGUID = guid; return this; }
+        public bool NeedsSubSchemaGUID() => ValueType == typeof(Entity);
+        public FieldBuilder SetUnitType(UnitType unitType) => this;
+    }
+
+    public class SchemaBuilder
+    {
+        readonly Guid guid;
+        readonly List<FieldBuilder> fields = new List<FieldBuilder>();
+        string name;
+        string documentation;
+
+        public SchemaBuilder(Guid guid) { this.guid = guid; }
+
+        public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
+        public SchemaBuilder SetDocumentation(string documentation) { this.documentation = documentation; return this; }
+
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Simple, null, fieldType));
+        public FieldBuilder AddArrayField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Array, null, fieldType));
+        public FieldBuilder AddMapField(string fieldName, Type keyType, Type valueType) => Add(new FieldBuilder(fieldName, ContainerType.Map, keyType, valueType));
+
+        FieldBuilder Add(FieldBuilder field)
+        {
+            fields.Add(field);
+            return field;
+        }
+
+        /// <summary>Registers the schema; a GUID can be registered once.</summary>
+        public Schema Finish()
+        {
+            if (Schema.Lookup(guid) != null)
+                throw new Exceptions.InvalidOperationException("A schema with this GUID already exists.");
+            var schema = new Schema(guid, name, documentation);
+            schema.Fields = fields.Select(f => new Field(f, schema)).ToList();
+            Schema.Registry[guid] = schema;
+            return schema;
+        }
+    }
+
+    public class Schema
+    {
+        internal static readonly Dictionary<Guid, Schema> Registry = new Dictionary<Guid, Schema>();
+
+        internal Schema(Guid guid, string name, string documentation)
+        {
+            GUID = guid;
+            SchemaName = name;
+            Documentation = documentation;
+        }
+
+        internal List<Field> Fields { get; set; }
+        public Guid GUID { get; }
+        public string SchemaName { get; }
+        public string Documentation { get; }
+
+        public static Schema Lookup(Guid guid)
+        {
+            Schema schema;
+            return Registry.TryGetValue(guid, out schema) ? schema : null;
+        }
+
+        public IList<Field> ListFields() => Fields.ToList();
+        public Field GetField(string fieldName) => Fields.FirstOrDefault(f => f.FieldName == fieldName);
+    }
+
+    /// <summary>Values of a schema's fields; one without a schema is invalid.</summary>
+    public class Entity
+    {
+        readonly Dictionary<string, object> values = new Dictionary<string, object>();
+
+        public Entity() { }
+        public Entity(Schema schema) { Schema = schema; }
+        public Entity(Guid guid) : this(Schema.Lookup(guid)) { }
+
+        public Schema Schema { get; }
+        public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
+        public bool IsValid() => Schema != null;
+
+        public void Set<FieldType>(Field field, FieldType value) => values[field.FieldName] = value;
+        public void Set<FieldType>(string fieldName, FieldType value) => values[fieldName] = value;
+        public void Set<FieldType>(Field field, FieldType value, DisplayUnitType displayUnitType) => Set(field, value);
+
+        public FieldType Get<FieldType>(Field field) => Get<FieldType>(field.FieldName);
+        public FieldType Get<FieldType>(Field field, DisplayUnitType displayUnitType) => Get<FieldType>(field);
+
+        public FieldType Get<FieldType>(string fieldName)
+        {
+            object value;
+            return values.TryGetValue(fieldName, out value) ? (FieldType)value : default(FieldType);
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Element
+    {
+        public Entity GetEntity(Schema schema)
+        {
+            Entity entity;
+            return Entities.TryGetValue(schema.GUID, out entity) ? entity : new Entity();
+        }
+
+        public void SetEntity(Entity entity)
+        {
+            Document.CheckModifiable();
+            Entities[entity.SchemaGUID] = entity;
+        }
+
+        public bool DeleteEntity(Schema schema)
+        {
+            Document.CheckModifiable();
+            return Entities.Remove(schema.GUID);
+        }
+    }
+}
