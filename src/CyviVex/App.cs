@@ -10,8 +10,8 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Media.Imaging;
 using System.Windows;
-using WPFCustomMessageBox;
 using InfluxDB.Collector;
+using Serilog;
 
 namespace CyviVex
 {
@@ -50,6 +50,15 @@ namespace CyviVex
             pushButtonData.Image = new BitmapImage(new Uri("pack://application:,,,/CyviVex;component/Images/w_circle16.png"));
             pushButtonData.LargeImage = new BitmapImage(new Uri("pack://application:,,,/CyviVex;component/Images/w_circle32.png"));
             ribbonPanel.AddItem(pushButtonData);
+
+            PushButtonData exportButtonData = new PushButtonData("CyviVex_ExportStandaloneCommand",
+                                                                   "Export",
+                                                                   exeFolder,
+                                                                   "CyviVex.ExportStandaloneCommand");
+            exportButtonData.ToolTip = "Export the 3D view to a GLB file";
+            exportButtonData.Image = pushButtonData.Image;
+            exportButtonData.LargeImage = pushButtonData.LargeImage;
+            ribbonPanel.AddItem(exportButtonData);
         }
 
         public Result OnStartup(UIControlledApplication application)
@@ -67,6 +76,8 @@ namespace CyviVex
                     // log directory could not be created.
                 }
             }
+
+            Log.Logger = new LoggerConfiguration().WriteTo.File(logFilePath).CreateLogger();
 
             // set up metrics collection
             Metrics.Collector = new CollectorConfiguration()

@@ -1,0 +1,37 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.DB;
+using System.Windows.Interop;
+
+namespace CyviVex
+{
+    /// <summary>
+    /// Opens the standalone export dialog; unlike ExportCommand it needs no BrilaTo app.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    [Regeneration(RegenerationOption.Manual)]
+    class ExportStandaloneCommand : IExternalCommand
+    {
+        public Result Execute(ExternalCommandData commandData,
+                          ref string message, Autodesk.Revit.DB.ElementSet elements)
+        {
+            var mExtApplication = commandData.Application;
+            var mDocument = mExtApplication.ActiveUIDocument.Document;
+
+            var exportWindow = new ExportStandalone(mDocument,
+                mExtApplication.ActiveAddInId.GetGUID().ToString());
+
+            // Outside a 3D view the constructor has already told the user and closed the window,
+            // and a closed window cannot be shown.
+            if (mDocument.ActiveView is View3D)
+            {
+                var interopHelper = new WindowInteropHelper(exportWindow);
+                interopHelper.Owner = mExtApplication.MainWindowHandle;
+
+                exportWindow.ShowDialog();
+            }
+
+            return Result.Succeeded;
+        }
+    }
+}
