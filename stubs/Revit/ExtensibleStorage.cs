@@ -51,7 +51,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public FieldBuilder SetDocumentation(string documentation) { Documentation = documentation; return this; }
         public FieldBuilder SetSubSchemaGUID(Guid guid) { SubSchemaGUID = guid; return this; }
         public bool NeedsSubSchemaGUID() => ValueType == typeof(Entity);
-        public FieldBuilder SetUnitType(UnitType unitType) => this;
     }
 
     public class SchemaBuilder

@@ -1,0 +1,42 @@
+using Autodesk.Revit.DB.ExtensibleStorage;
+using Revit.ES.Extension.Attributes;
+using System;
+using System.Linq;
+
+namespace Revit.ES.Extension
+{
+    /// <summary>
+    /// Builds the schema named by the type's SchemaAttribute, one field per [Field] property. A
+    /// schema already registered under that GUID is returned as it is.
+    /// </summary>
+    public class SchemaCreator : ISchemaCreator
+    {
+        public Schema CreateSchema(Type type)
+        {
+            var schemaAttribute = new AttributeExtractor<SchemaAttribute>().GetAttribute(type);
+
+            var schema = Schema.Lookup(schemaAttribute.GUID);
+            if (schema != null)
+                return schema;
+
+            var schemaBuilder = new SchemaBuilder(schemaAttribute.GUID);
+            schemaBuilder.SetSchemaName(schemaAttribute.SchemaName);
+            // Revit refuses null documentation.
+            if (schemaAttribute.Documentation != null)
+                schemaBuilder.SetDocumentation(schemaAttribute.Documentation);
+
+            var fieldFactory = new FieldFactory();
+            var fieldExtractor = new AttributeExtractor<FieldAttribute>();
+            foreach (var property in type.GetProperties().Where(p => p.IsDefined(typeof(FieldAttribute), false)))
+            {
+                var fieldBuilder = fieldFactory.CreateField(schemaBuilder, property);
+
+                var documentation = fieldExtractor.GetAttribute(property).Documentation;
+                if (documentation != null)
+                    fieldBuilder.SetDocumentation(documentation);
+            }
+
+            return schemaBuilder.Finish();
+        }
+    }
+}
