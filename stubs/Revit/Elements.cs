@@ -211,6 +211,7 @@ namespace Autodesk.Revit.DB
         public ElementType(Document document) : base(document) { }
         public string FamilyName { get; set; } = string.Empty;
         public ExternalFileReference ExternalFileReference { get; set; }
+        public bool IsExternalFileReference() => ExternalFileReference != null;
 
         public ExternalFileReference GetExternalFileReference()
         {
@@ -437,6 +438,12 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfClass(Type type)
         {
             elements = elements.Where(type.IsInstanceOfType).ToList();
+            return this;
+        }
+
+        public FilteredElementCollector WhereElementIsNotElementType()
+        {
+            elements = elements.Where(e => !(e is ElementType)).ToList();
             return this;
         }
 
