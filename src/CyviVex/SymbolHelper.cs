@@ -210,7 +210,7 @@ namespace CyviVex
                 component.CategoryId = symbol.elementDefinition.CategoryId; ;
                 component.CategoryName = symbol.elementDefinition.CategoryName;
                 component.Name = symbol.elementDefinition.ElementName;
-                component.CategoryName = symbol.elementDefinition.CategoryName;
+                component.FamilyName = symbol.elementDefinition.FamilyName;
 
                 WMesh mesh;
                 if (symbolMeshTable.TryGetValue(symbol.symbolId, out mesh))
