@@ -17,8 +17,6 @@ namespace InfluxDB.Collector
         public CollectorConfiguration InfluxDB(string url, string database, string username, string password)
         {
             writeUri = url + "write?db=" + Uri.EscapeDataString(database);
-            if (username != null)
-                writeUri += "&u=" + Uri.EscapeDataString(username) + "&p=" + Uri.EscapeDataString(password);
             return this;
         }
 

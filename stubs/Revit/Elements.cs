@@ -25,8 +25,6 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         PG_IDENTITY_DATA = -5000100,
         PG_GEOMETRY = -5000101,
-        PG_CONSTRUCTION = -5000103,
-        PG_MATERIALS = -5000105,
     }
 
     public enum ViewType { Undefined = 0, FloorPlan = 1, ThreeD = 4 }
@@ -37,7 +35,7 @@ namespace Autodesk.Revit.DB
 
     public enum DisplayUnitType { DUT_UNDEFINED = -2 }
 
-    public enum ExternalFileReferenceType { CADLink, DWFMarkup, Decal, DecalFile, KeynoteTable, RevitLink, AssemblyCodeTable }
+    public enum ExternalFileReferenceType { CADLink, DecalFile = 3, RevitLink = 5 }
 
     public class ElementId : IEquatable<ElementId>
     {
@@ -64,12 +62,11 @@ namespace Autodesk.Revit.DB
         public bool get_AllowsVisibilityControl(View view) => true;
     }
 
-    public class CategorySet : IEnumerable
+    public class CategorySet
     {
         readonly List<Category> categories = new List<Category>();
         public bool Insert(Category category) { categories.Add(category); return true; }
         public CategorySetIterator ForwardIterator() => new CategorySetIterator(categories.GetEnumerator());
-        public IEnumerator GetEnumerator() => categories.GetEnumerator();
     }
 
     public class CategorySetIterator
@@ -137,8 +134,6 @@ namespace Autodesk.Revit.DB
             {
                 case BuiltInParameterGroup.PG_IDENTITY_DATA: return "Identity Data";
                 case BuiltInParameterGroup.PG_GEOMETRY: return "Dimensions";
-                case BuiltInParameterGroup.PG_CONSTRUCTION: return "Construction";
-                case BuiltInParameterGroup.PG_MATERIALS: return "Materials and Finishes";
                 default: return "Other";
             }
         }
@@ -452,8 +447,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class ElementSet : IEnumerable
+    public class ElementSet
     {
-        public IEnumerator GetEnumerator() => Enumerable.Empty<Element>().GetEnumerator();
     }
 }

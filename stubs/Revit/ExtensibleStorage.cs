@@ -14,36 +14,27 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             FieldName = builder.Name;
             ContainerType = builder.ContainerType;
-            KeyType = builder.KeyType;
-            ValueType = builder.ValueType;
-            SubSchemaGUID = builder.SubSchemaGUID;
             Documentation = builder.Documentation;
             Schema = schema;
         }
 
         public string FieldName { get; }
         public ContainerType ContainerType { get; }
-        public Type KeyType { get; }
-        public Type ValueType { get; }
-        public Guid SubSchemaGUID { get; }
         public string Documentation { get; }
         public Schema Schema { get; }
-        public Schema SubSchema => Schema.Lookup(SubSchemaGUID);
     }
 
     public class FieldBuilder
     {
-        internal FieldBuilder(string name, ContainerType containerType, Type keyType, Type valueType)
+        internal FieldBuilder(string name, ContainerType containerType, Type valueType)
         {
             Name = name;
             ContainerType = containerType;
-            KeyType = keyType;
             ValueType = valueType;
         }
 
         internal string Name { get; }
         internal ContainerType ContainerType { get; }
-        internal Type KeyType { get; }
         internal Type ValueType { get; }
         internal Guid SubSchemaGUID { get; private set; }
         internal string Documentation { get; private set; }
@@ -65,9 +56,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
         public SchemaBuilder SetDocumentation(string documentation) { this.documentation = documentation; return this; }
 
-        public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Simple, null, fieldType));
-        public FieldBuilder AddArrayField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Array, null, fieldType));
-        public FieldBuilder AddMapField(string fieldName, Type keyType, Type valueType) => Add(new FieldBuilder(fieldName, ContainerType.Map, keyType, valueType));
+        public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Simple, fieldType));
+        public FieldBuilder AddArrayField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Array, fieldType));
+        public FieldBuilder AddMapField(string fieldName, Type keyType, Type valueType) => Add(new FieldBuilder(fieldName, ContainerType.Map, valueType));
 
         FieldBuilder Add(FieldBuilder field)
         {
@@ -109,7 +100,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return Registry.TryGetValue(guid, out schema) ? schema : null;
         }
 
-        public IList<Field> ListFields() => Fields.ToList();
         public Field GetField(string fieldName) => Fields.FirstOrDefault(f => f.FieldName == fieldName);
     }
 

@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
-    public enum ChangePriority { Annotations, DoorsOpeningsWindows, FloorsRoofsStructuralWalls, GridsLevelsReferencePlanes, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, Rebar, RoomsSpacesZones, Structure, Views }
+    public enum ChangePriority { FloorsRoofsStructuralWalls = 2 }
 
     /// <summary>
     /// One change to a document. Only one may be open at a time; on Commit the updaters whose

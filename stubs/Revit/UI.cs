@@ -77,27 +77,16 @@ namespace Autodesk.Revit.UI
     {
         internal RibbonPanel(string name) { Name = name; }
         public string Name { get; }
-        public List<RibbonItemData> Items { get; } = new List<RibbonItemData>();
 
-        public RibbonItem AddItem(RibbonItemData itemData)
-        {
-            Items.Add(itemData);
-            return new RibbonItem(itemData);
-        }
+        public RibbonItem AddItem(RibbonItemData itemData) => new RibbonItem(itemData);
     }
 
     public class UIControlledApplication
     {
         public UIControlledApplication(AddInId activeAddInId) { ActiveAddInId = activeAddInId; }
         public AddInId ActiveAddInId { get; }
-        public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
 
-        public RibbonPanel CreateRibbonPanel(string panelName)
-        {
-            var panel = new RibbonPanel(panelName);
-            Panels.Add(panel);
-            return panel;
-        }
+        public RibbonPanel CreateRibbonPanel(string panelName) => new RibbonPanel(panelName);
     }
 
     public class UIDocument

@@ -7,8 +7,7 @@ namespace Autodesk.Revit.DB.Visual
 {
     public enum AssetPropertyType
     {
-        Unknown = 0, Boolean = 1, Enumeration = 2, Integer = 3, Float = 4, Double1 = 5, Double2 = 6, Double3 = 7, Double4 = 8,
-        Double44 = 9, String = 11, Time = 12, Distance = 14, Asset = 15, Reference = 16, Int64 = 17, UInt64 = 18, List = 19, Properties = 20
+        Boolean = 1, Integer = 3, Float = 4, Double1 = 5, Double3 = 7, Double4 = 8, String = 11, Distance = 14, Asset = 15, Int64 = 17, UInt64 = 18
     }
 
     /// <summary>A named value of an asset; assets such as a bitmap may be connected to it.</summary>
@@ -114,7 +113,6 @@ namespace Autodesk.Revit.DB.Visual
         readonly double[] values;
         public AssetPropertyDoubleArray4d(string name, double r, double g, double b, double a) : base(name, AssetPropertyType.Double4) { values = new[] { r, g, b, a }; }
         public IList<double> GetValueAsDoubles() => values.ToList();
-        public Color GetValueAsColor() => new Color((byte)(values[0] * 255), (byte)(values[1] * 255), (byte)(values[2] * 255));
     }
 }
 
