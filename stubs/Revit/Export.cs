@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB
         public IList<int> GetVertices() => vertices;
     }
 
-    /// <summary>A mesh handed to the context; normals as its distribution says, computed when the mesh has none.</summary>
+    /// <summary>A mesh handed to the context; normals computed from its triangles as its distribution says.</summary>
     public class PolymeshTopology
     {
         readonly Mesh mesh;
@@ -100,8 +100,6 @@ namespace Autodesk.Revit.DB
 
         public IList<XYZ> GetNormals()
         {
-            if (mesh.Normals != null)
-                return mesh.Normals;
             var faceNormals = mesh.Triangles.Select(t =>
                 (mesh.Vertices[t[1]] - mesh.Vertices[t[0]]).CrossProduct(mesh.Vertices[t[2]] - mesh.Vertices[t[0]]).Normalize()).ToList();
             switch (DistributionOfNormals)

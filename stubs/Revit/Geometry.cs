@@ -134,7 +134,7 @@ namespace Autodesk.Revit.DB
         {
             switch (o)
             {
-                case Mesh m: return new Mesh(m.Vertices.Select(t.OfPoint), m.Triangles, m.MaterialElementId) { AppearanceOverride = m.AppearanceOverride, Normals = m.Normals?.Select(t.OfVector).ToList(), DistributionOfNormals = m.DistributionOfNormals, UVs = m.UVs };
+                case Mesh m: return new Mesh(m.Vertices.Select(t.OfPoint), m.Triangles, m.MaterialElementId) { AppearanceOverride = m.AppearanceOverride, DistributionOfNormals = m.DistributionOfNormals, UVs = m.UVs };
                 case GeometryInstance gi: return new GeometryInstance(gi.Symbol, t * gi.Transform);
                 case GeometryElement ge: return ge.GetTransformed(t);
                 case Line l: return new Line(t.OfPoint(l.Origin));
@@ -161,9 +161,9 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>
-    /// Triangles over points, with one material. Normals follow DistributionOfNormals; the stand-in
-    /// computes them from the triangles when none are given. AppearanceOverride stands for a
-    /// render appearance override on the surface.
+    /// Triangles over points, with one material. Normals follow DistributionOfNormals and are
+    /// computed from the triangles. AppearanceOverride stands for a render appearance override on
+    /// the surface.
     /// </summary>
     public class Mesh : GeometryObject
     {
@@ -181,7 +181,6 @@ namespace Autodesk.Revit.DB
         public MeshTriangle get_Triangle(int i) => new MeshTriangle(Vertices[Triangles[i][0]], Vertices[Triangles[i][1]], Vertices[Triangles[i][2]]);
 
         public DistributionOfNormals DistributionOfNormals { get; set; } = DistributionOfNormals.OnEachFacet;
-        public IList<XYZ> Normals { get; set; }
         public IList<UV> UVs { get; set; }
         public Visual.Asset AppearanceOverride { get; set; }
     }
