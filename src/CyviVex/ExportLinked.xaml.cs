@@ -48,7 +48,9 @@ namespace CyviVex
             {
                 var teams = Request<List<Team>>("getteams", "");
                 cmbTeams.ItemsSource = teams;
-                cmbTeams.SelectedItem = teams.FirstOrDefault(t => t.wid == linkedTeam) ?? teams.FirstOrDefault();
+                // A document linked to a team keeps its new spaces in that team: the list shows it and is locked.
+                cmbTeams.SelectedItem = string.IsNullOrEmpty(linkedTeam) ? teams.FirstOrDefault() : teams.FirstOrDefault(t => t.wid == linkedTeam);
+                cmbTeams.IsEnabled = string.IsNullOrEmpty(linkedTeam);
 
                 // Links to spaces the linked team no longer has are dropped.
                 if (!string.IsNullOrEmpty(linkedTeam))
