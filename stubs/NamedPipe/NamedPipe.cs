@@ -6,7 +6,6 @@ namespace BrilaTo.NamedPipe
     public enum Status
     {
         OK,
-        Error,
     }
 
     public class Msg

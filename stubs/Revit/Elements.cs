@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
 {
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_Walls = -2000011,
         OST_Furniture = -2000080,
         OST_GenericModel = -2000151,
@@ -22,20 +21,19 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameterGroup
     {
-        INVALID = -1,
         PG_IDENTITY_DATA = -5000100,
         PG_GEOMETRY = -5000101,
     }
 
-    public enum ViewType { Undefined = 0, FloorPlan = 1, ThreeD = 4 }
+    public enum ViewType { ThreeD = 4 }
 
-    public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
+    public enum ViewDuplicateOption { Duplicate }
 
     public enum UnitType { UT_Undefined = -2 }
 
-    public enum DisplayUnitType { DUT_UNDEFINED = -2 }
+    public enum DisplayUnitType { }
 
-    public enum ExternalFileReferenceType { CADLink, DecalFile = 3, RevitLink = 5 }
+    public enum ExternalFileReferenceType { DecalFile = 3 }
 
     public class ElementId : IEquatable<ElementId>
     {
@@ -141,8 +139,7 @@ namespace Autodesk.Revit.DB
 
     public class ChangeType
     {
-        internal ChangeType(string name) { Name = name; }
-        internal string Name { get; }
+        internal ChangeType() { }
     }
 
     /// <summary>
@@ -151,7 +148,7 @@ namespace Autodesk.Revit.DB
     /// </summary>
     public partial class Element
     {
-        static readonly ChangeType addition = new ChangeType("ElementAddition");
+        static readonly ChangeType addition = new ChangeType();
 
         public Element(Document document)
         {
@@ -211,7 +208,7 @@ namespace Autodesk.Revit.DB
         public ExternalFileReference GetExternalFileReference()
         {
             if (ExternalFileReference == null)
-                throw new Exceptions.InvalidOperationException("This element does not represent an external file.");
+                throw new Exceptions.InvalidOperationException("The type has no external file.");
             return ExternalFileReference;
         }
     }
@@ -256,7 +253,6 @@ namespace Autodesk.Revit.DB
             Geometry = new GeometryElement(new[] { new GeometryInstance(symbol, transform) });
         }
 
-        public FamilySymbol Symbol => (FamilySymbol)Type;
         public bool HasModifiedGeometry() => modified;
     }
 
@@ -375,7 +371,7 @@ namespace Autodesk.Revit.DB
         internal void CheckModifiable()
         {
             if (!IsModifiable)
-                throw new Exceptions.ModificationOutsideTransactionException("Attempt to modify the model outside of transaction.");
+                throw new Exceptions.ModificationOutsideTransactionException("The document is changed outside a transaction.");
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the Revit API (CustomExporter and IExportContext): walks a document's elements and their geometry in Revit's order, with Revit's names.
+// Stand-in for the Revit API (CustomExporter and IExportContext): walks a document's elements, in id order, and their geometry, with Revit's names.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,8 +17,7 @@ namespace Autodesk.Revit.DB
 
     public class ViewNode : RenderNode
     {
-        internal ViewNode(ElementId viewId) { ViewId = viewId; }
-        public ElementId ViewId { get; }
+        internal ViewNode() { }
         public int LevelOfDetail { get; set; } = -1;
     }
 
@@ -160,7 +159,7 @@ namespace Autodesk.Revit.DB
             {
                 if (!context.Start())
                     return;
-                if (context.OnViewBegin(new ViewNode(view.Id)) == RenderNodeAction.Proceed)
+                if (context.OnViewBegin(new ViewNode()) == RenderNodeAction.Proceed)
                     ExportElements(document);
                 context.OnViewEnd(view.Id);
                 context.Finish();

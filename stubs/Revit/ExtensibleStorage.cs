@@ -10,18 +10,16 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class Field
     {
-        internal Field(FieldBuilder builder, Schema schema)
+        internal Field(FieldBuilder builder)
         {
             FieldName = builder.Name;
             ContainerType = builder.ContainerType;
             Documentation = builder.Documentation;
-            Schema = schema;
         }
 
         public string FieldName { get; }
         public ContainerType ContainerType { get; }
         public string Documentation { get; }
-        public Schema Schema { get; }
     }
 
     public class FieldBuilder
@@ -36,11 +34,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal string Name { get; }
         internal ContainerType ContainerType { get; }
         internal Type ValueType { get; }
-        internal Guid SubSchemaGUID { get; private set; }
         internal string Documentation { get; private set; }
 
         public FieldBuilder SetDocumentation(string documentation) { Documentation = documentation; return this; }
-        public FieldBuilder SetSubSchemaGUID(Guid guid) { SubSchemaGUID = guid; return this; }
+        public FieldBuilder SetSubSchemaGUID(Guid guid) => this;
         public bool NeedsSubSchemaGUID() => ValueType == typeof(Entity);
     }
 
@@ -49,12 +46,11 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         readonly Guid guid;
         readonly List<FieldBuilder> fields = new List<FieldBuilder>();
         string name;
-        string documentation;
 
         public SchemaBuilder(Guid guid) { this.guid = guid; }
 
         public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
-        public SchemaBuilder SetDocumentation(string documentation) { this.documentation = documentation; return this; }
+        public SchemaBuilder SetDocumentation(string documentation) => this;
 
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Simple, fieldType));
         public FieldBuilder AddArrayField(string fieldName, Type fieldType) => Add(new FieldBuilder(fieldName, ContainerType.Array, fieldType));
@@ -71,8 +67,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         {
             if (Schema.Lookup(guid) != null)
                 throw new Exceptions.InvalidOperationException("A schema with this GUID already exists.");
-            var schema = new Schema(guid, name, documentation);
-            schema.Fields = fields.Select(f => new Field(f, schema)).ToList();
+            var schema = new Schema(guid, name) { Fields = fields.Select(f => new Field(f)).ToList() };
             Schema.Registry[guid] = schema;
             return schema;
         }
@@ -82,17 +77,15 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         internal static readonly Dictionary<Guid, Schema> Registry = new Dictionary<Guid, Schema>();
 
-        internal Schema(Guid guid, string name, string documentation)
+        internal Schema(Guid guid, string name)
         {
             GUID = guid;
             SchemaName = name;
-            Documentation = documentation;
         }
 
         internal List<Field> Fields { get; set; }
         public Guid GUID { get; }
         public string SchemaName { get; }
-        public string Documentation { get; }
 
         public static Schema Lookup(Guid guid)
         {
@@ -110,18 +103,15 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Entity() { }
         public Entity(Schema schema) { Schema = schema; }
-        public Entity(Guid guid) : this(Schema.Lookup(guid)) { }
 
         public Schema Schema { get; }
         public Guid SchemaGUID => Schema?.GUID ?? Guid.Empty;
         public bool IsValid() => Schema != null;
 
         public void Set<FieldType>(Field field, FieldType value) => values[field.FieldName] = value;
-        public void Set<FieldType>(string fieldName, FieldType value) => values[fieldName] = value;
         public void Set<FieldType>(Field field, FieldType value, DisplayUnitType displayUnitType) => Set(field, value);
 
         public FieldType Get<FieldType>(Field field) => Get<FieldType>(field.FieldName);
-        public FieldType Get<FieldType>(Field field, DisplayUnitType displayUnitType) => Get<FieldType>(field);
 
         public FieldType Get<FieldType>(string fieldName)
         {

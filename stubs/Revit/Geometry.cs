@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB
         public static readonly XYZ BasisY = new XYZ(0, 1, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
 
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -29,13 +28,11 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator *(XYZ a, double s) => new XYZ(a.X * s, a.Y * s, a.Z * s);
         public static XYZ operator /(XYZ a, double s) => new XYZ(a.X / s, a.Y / s, a.Z / s);
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public class UV
     {
         public static readonly UV Zero = new UV(0, 0);
-        public UV() { }
         public UV(double u, double v) { U = u; V = v; }
         public double U { get; }
         public double V { get; }
@@ -48,10 +45,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
         public XYZ Origin { get; set; } = XYZ.Zero;
 
-        public Transform(Transform source)
-        {
-            BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ; Origin = source.Origin;
-        }
         Transform() { }
 
         public static Transform Identity => new Transform();

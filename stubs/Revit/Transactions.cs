@@ -33,7 +33,7 @@ namespace Autodesk.Revit.Exceptions
 
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+    public enum TransactionStatus { Started = 1, RolledBack = 2, Committed = 3 }
 
     public enum ChangePriority { FloorsRoofsStructuralWalls = 2 }
 
@@ -51,7 +51,7 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Start()
         {
             if (document.OpenTransaction != null)
-                throw new Exceptions.InvalidOperationException("Starting a new transaction is not permitted. It could be because another transaction already started and has not been completed.");
+                throw new Exceptions.InvalidOperationException("Another transaction of this document is open.");
             document.OpenTransaction = this;
             return TransactionStatus.Started;
         }
@@ -85,8 +85,7 @@ namespace Autodesk.Revit.DB
 
     public class UpdaterId
     {
-        public UpdaterId(AddInId addInId, Guid guid) { AddInId = addInId; Guid = guid; }
-        public AddInId AddInId { get; }
+        public UpdaterId(AddInId addInId, Guid guid) { Guid = guid; }
         public Guid Guid { get; }
     }
 

@@ -13,21 +13,19 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Succeeded = 0 }
 
     public interface IExternalApplication
     {
@@ -49,36 +47,25 @@ namespace Autodesk.Revit.UI
 
     public abstract class ButtonData : RibbonItemData
     {
-        protected ButtonData(string name, string text) : base(name) { Text = text; }
-        public string Text { get; set; }
+        protected ButtonData(string name, string text) : base(name) { }
         public ImageSource Image { get; set; }
         public ImageSource LargeImage { get; set; }
     }
 
     public class PushButtonData : ButtonData
     {
-        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
-        {
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
-
-        public string AssemblyName { get; }
-        public string ClassName { get; }
+        public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { }
     }
 
     public class RibbonItem
     {
-        internal RibbonItem(RibbonItemData data) { Name = data.Name; }
-        public string Name { get; }
+        internal RibbonItem() { }
     }
 
     public class RibbonPanel
     {
-        internal RibbonPanel(string name) { Name = name; }
-        public string Name { get; }
-
-        public RibbonItem AddItem(RibbonItemData itemData) => new RibbonItem(itemData);
+        internal RibbonPanel() { }
+        public RibbonItem AddItem(RibbonItemData itemData) => new RibbonItem();
     }
 
     public class UIControlledApplication
@@ -86,7 +73,7 @@ namespace Autodesk.Revit.UI
         public UIControlledApplication(AddInId activeAddInId) { ActiveAddInId = activeAddInId; }
         public AddInId ActiveAddInId { get; }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => new RibbonPanel(panelName);
+        public RibbonPanel CreateRibbonPanel(string panelName) => new RibbonPanel();
     }
 
     public class UIDocument

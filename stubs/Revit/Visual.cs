@@ -42,7 +42,6 @@ namespace Autodesk.Revit.DB.Visual
         public int Size => properties.Count;
         public AssetProperty Get(int index) => properties[index];
         public AssetProperty FindByName(string name) => properties.FirstOrDefault(p => p.Name == name);
-        public AssetProperty this[string name] => FindByName(name);
     }
 
     public class Asset : AssetProperties
