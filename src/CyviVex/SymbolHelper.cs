@@ -178,8 +178,10 @@ namespace CyviVex
             }
 
             if (symbolInfo.mesh.Faces.Count != 0)
-            {
                 symbolMeshTable.Add(symbolInfo.definition.symbolId, symbolInfo.mesh);
+            // A symbol without faces of its own still places the symbols nested in it.
+            if (symbolInfo.mesh.Faces.Count != 0 || symbolInfo.definition.nestedSymbols.Count != 0)
+            {
                 symbolDefinitionTable.Add(symbolInfo.definition.symbolId, symbolInfo.definition);
                 CreateSymbolInstance(symbolInfo.definition, element.Id.IntegerValue, symbolInfo.transform);
             }

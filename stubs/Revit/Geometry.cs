@@ -187,7 +187,10 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; }
     }
 
-    public class Arc : Curve { }
+    public class Arc : Curve
+    {
+        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc) => new Arc();
+    }
 
     public class Color
     {

@@ -68,9 +68,10 @@ namespace CyviVex.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void AppearanceOverrideWithDecalImagesExportsEachDecalOnce(bool showsDecals)
+        [InlineData(true, false)]
+        [InlineData(false, false)]
+        [InlineData(true, true)]
+        public void AppearanceOverrideWithDecalImagesExportsEachDecalOnce(bool showsDecals, bool arcEdge)
         {
             var view = TestModel.NewView(out var document);
             var pngs = new[] { WritePng(), WritePng() };
@@ -90,7 +91,8 @@ namespace CyviVex.Tests
             {
                 Name = type.Name,
                 Type = type,
-                Geometry = TestModel.Geometry(Line.CreateBound(XYZ.Zero, XYZ.BasisX), Line.CreateBound(XYZ.BasisX, new XYZ(1, 1, 0)),
+                // an outline with a curved edge is not turned into a quad
+                Geometry = TestModel.Geometry(arcEdge ? (GeometryObject)Arc.Create(XYZ.Zero, XYZ.BasisX, new XYZ(0.5, -0.2, 0)) : Line.CreateBound(XYZ.Zero, XYZ.BasisX), Line.CreateBound(XYZ.BasisX, new XYZ(1, 1, 0)),
                     Line.CreateBound(new XYZ(1, 1, 0), XYZ.BasisY), Line.CreateBound(XYZ.BasisY, XYZ.Zero))
             }).ToList();
 
@@ -101,7 +103,7 @@ namespace CyviVex.Tests
             foreach (var decal in decals)
             {
                 var nodes = gltf["nodes"].Where(n => (int?)n["extras"]?["elementId"] == decal.Id.IntegerValue).ToList();
-                if (!showsDecals)
+                if (!showsDecals || arcEdge)
                 {
                     Assert.Empty(nodes);
                     continue;

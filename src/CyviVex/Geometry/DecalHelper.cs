@@ -51,12 +51,14 @@ namespace CyviVex.Geometry
                 return;
 
             // Corners follow the edge order in the geometry, and the indexing below needs four
-            // Line edges.
+            // Line edges: an outline with any other edge is skipped too.
             foreach (GeometryObject geometryObject in geometryElement)
             {
                 if (geometryObject is Line line)
                     cornerPoints.Add(transform.OfPoint(line.Origin));
             }
+            if (cornerPoints.Count != 4)
+                return;
 
             var wFaces = new List<WFace>(2);
             component.Mesh.Faces.Add(materialId, wFaces);
