@@ -37,8 +37,8 @@ namespace CyviVex
         {
             return new BoundingBoxXYZ()
             {
-                Min = new XYZ(xyz.Min.X, xyz.Min.Z, -1.0 * xyz.Min.Y),
-                Max = new XYZ(xyz.Max.X, xyz.Max.Z, -1.0 * xyz.Max.Y)
+                Min = new XYZ(xyz.Min.X, xyz.Min.Z, -1.0 * xyz.Max.Y),
+                Max = new XYZ(xyz.Max.X, xyz.Max.Z, -1.0 * xyz.Min.Y)
             };
         }
     }

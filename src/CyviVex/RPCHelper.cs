@@ -22,9 +22,8 @@ namespace CyviVex
             component.Name = element.Name;
 
 
-            // If the element has no category, Category itself is null and these checks throw
-            // before any fallback is used.
-            if (element.Category.Id != null)
+            // An element without a category takes the fallbacks.
+            if (element.Category?.Id != null)
             {
                 component.CategoryId = element.Category.Id.IntegerValue;
             }
@@ -33,7 +32,7 @@ namespace CyviVex
                 component.CategoryId = -2001370; //Picking entourage as default
             }
 
-            if (element.Category.Name != null)
+            if (element.Category?.Name != null)
             {
                 component.CategoryName = element.Category.Name;
             }

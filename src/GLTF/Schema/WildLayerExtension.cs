@@ -37,7 +37,12 @@ namespace GLTF.Schema
 
         public IExtension Clone(GLTFRoot root)
         {
-            return new WildLayerExtension();
+            return new WildLayerExtension
+            {
+                isGlobal = isGlobal,
+                layers = layers == null ? null : new List<Layer>(layers),
+                layerIndex = layerIndex
+            };
         }
 
         public JProperty Serialize()
