@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
+using GLTF.Schema;
 using InfluxDB.Collector;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -160,6 +161,53 @@ namespace CyviVex.Tests
             Assert.Equal("Entourage", (string)Layers(gltf).Single()["name"]);
             Assert.Equal(2, Bound(gltf, tree, 1));
             Assert.Equal("RPC Material", Material(gltf, tree));
+        }
+
+        [Fact]
+        public void SymbolsNestedInAFamilyWithoutOwnGeometryAreExported()
+        {
+            var view = TestModel.NewView(out var document);
+            var set = new FamilySymbol(document)
+            {
+                Name = "Set",
+                FamilyName = "Dining",
+                Category = furniture,
+                SymbolGeometry = TestModel.Geometry(new GeometryInstance(Chair(document), Transform.CreateTranslation(new XYZ(1, 0, 0))))
+            };
+            var placed = Place(set, 10);
+
+            var gltf = TestModel.GlbJson(TestModel.Export(document, view));
+
+            Assert.Equal(11, Offset(gltf, placed, 0));
+        }
+
+        [Fact]
+        public void RpcElementWithoutCategoryFallsBackToEntourage()
+        {
+            var view = TestModel.NewView(out var document);
+            var tree = new Element(document) { Name = "Tree", Geometry = TestModel.Geometry(TestModel.Box(XYZ.Zero, new XYZ(1, 1, 1))) };
+
+            var component = new RPCHelper().ExportAsComponent(view, tree, Transform.Identity);
+
+            Assert.Equal(((int)BuiltInCategory.OST_Entourage, "Entourage"), (component.CategoryId, component.CategoryName));
+        }
+
+        [Fact]
+        public void LayerExtensionClonesKeepTheirForm()
+        {
+            var global = new WildLayerExtension();
+            global.layers.Add(new WildLayerExtension.Layer { name = "Walls" });
+            foreach (var extension in new[] { global, new WildLayerExtension(3) })
+                Assert.Equal(extension.Serialize().ToString(), extension.Clone(null).Serialize().ToString());
+        }
+
+        [Fact]
+        public void SwappedBoundingBoxKeepsMinBelowMax()
+        {
+            var box = new BoundingBoxXYZ { Min = new XYZ(1, 2, 3), Max = new XYZ(4, 5, 6) }.SwapYZ();
+
+            Assert.Equal(new[] { 1.0, 3, -5 }, new[] { box.Min.X, box.Min.Y, box.Min.Z });
+            Assert.Equal(new[] { 4.0, 6, -2 }, new[] { box.Max.X, box.Max.Y, box.Max.Z });
         }
 
         [Fact]
