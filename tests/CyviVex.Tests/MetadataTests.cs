@@ -32,6 +32,12 @@ namespace CyviVex.Tests
             public Dictionary<int, Part> PartMap { get; set; }
 
             [Field]
+            public IList<int> Ids { get; set; }
+
+            [Field]
+            public IDictionary<string, string> Tags { get; set; }
+
+            [Field]
             public string Unset { get; set; }
         }
 
@@ -159,6 +165,8 @@ namespace CyviVex.Tests
                 Part = new Part { Count = 7 },
                 Parts = new List<Part> { new Part { Name = "p1" }, new Part { Name = "p2", Count = 2 } },
                 PartMap = new Dictionary<int, Part> { { 5, new Part { Name = "m" } } },
+                Ids = new List<int> { 4, 2 },
+                Tags = new Dictionary<string, string> { { "k", "v" } },
             };
             using (var t = new Transaction(doc, "test"))
             {
@@ -173,6 +181,8 @@ namespace CyviVex.Tests
             Assert.Equal((null, 7), (read.Part.Name, read.Part.Count));
             Assert.Equal(new[] { ("p1", 0), ("p2", 2) }, new[] { (read.Parts[0].Name, read.Parts[0].Count), (read.Parts[1].Name, read.Parts[1].Count) });
             Assert.Equal("m", read.PartMap[5].Name);
+            Assert.Equal(new[] { 4, 2 }, read.Ids);
+            Assert.Equal("v", read.Tags["k"]);
             Assert.Null(read.Unset);
 
             var schema = Schema.Lookup(new Guid("5C1B5F0E-7F0B-4C43-9E55-2B8A64C2C0A1"));

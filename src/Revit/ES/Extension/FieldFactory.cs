@@ -3,13 +3,14 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Revit.ES.Extension.Attributes;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 
 namespace Revit.ES.Extension
 {
     /// <summary>
-    /// Picks a creator from the property type. Generic types must implement IList&lt;T&gt; or
+    /// Picks a creator from the property type. Generic types must be or implement IList&lt;T&gt; or
     /// IDictionary&lt;TKey,TValue&gt;. Any non-generic type, including a nested IRevitEntity,
     /// becomes a simple field.
     /// </summary>
@@ -22,9 +23,9 @@ namespace Revit.ES.Extension
             var propertyType = propertyInfo.PropertyType;
             if (propertyType.IsGenericType)
             {
-                // The first matching interface wins. A type implementing both takes whichever one
-                // GetInterfaces returns first.
-                foreach (var interfaces in propertyType.GetInterfaces())
+                // The type itself, when it is one of the interfaces, or the first matching interface
+                // wins. A type implementing both takes whichever one GetInterfaces returns first.
+                foreach (var interfaces in new[] { propertyType }.Concat(propertyType.GetInterfaces()))
                 {
                     if (interfaces.IsGenericType
                         && interfaces.GetGenericTypeDefinition() == typeof(IList<>))
