@@ -861,6 +861,7 @@ namespace CyviVex
             }
             catch (IOException ex)
             {
+                throw new IOException("The output folder can't be created: " + path, ex);
             }
         }
 

@@ -16,7 +16,7 @@ namespace CyviVex.Analysis
         private const int DesktopGoodVsyncLimit = 2;
         private const int DesktopOkVsyncLimit = 6;
 
-        private const int DesktopVRGoodVsyncLimit = 5;
+        private const int DesktopVRGoodVsyncLimit = 2;
         private const int DesktopVROkVsyncLimit = 6;
 
         private const int MobileVRGoodVsyncLimit = 2;

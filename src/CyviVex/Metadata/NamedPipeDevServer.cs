@@ -83,6 +83,8 @@ namespace CyviVex.Metadata
             WorkerData wd = new WorkerData(cs.Token);
 
             var thread = new Thread(() => { this.WorkerThread(wd); });
+            // The worker never gets cancelled, so it must not keep the process alive.
+            thread.IsBackground = true;
             thread.Start();
         }
 
@@ -172,7 +174,8 @@ namespace CyviVex.Metadata
                 if (msg.Payload != null)
                 {
                     var d = JObject.Parse(Encoding.UTF8.GetString(msg.Payload));
-                    System.Diagnostics.Debugger.Break();
+                    if (System.Diagnostics.Debugger.IsAttached)
+                        System.Diagnostics.Debugger.Break();
                 }
 
                 var response = new CreateSpaceResponse()
