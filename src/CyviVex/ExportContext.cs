@@ -165,12 +165,12 @@ namespace CyviVex
             // the components are grouped.
             ProcessExportableCategories();
 
-            // When no matching project parameter binds any categories, furniture and one more
-            // fixed category id are treated as movable.
+            // When no matching project parameter binds any categories, furniture and furniture
+            // systems are treated as movable.
             if (exportable.Count == 0)
             {
                 exportable.Add((int)BuiltInCategory.OST_Furniture);
-                exportable.Add(-2001100);
+                exportable.Add((int)BuiltInCategory.OST_FurnitureSystems);
             }
 
             var collect = new Dictionary<int, Tuple<string, bool, List<Component>>>();
@@ -672,7 +672,7 @@ namespace CyviVex
         public RenderNodeAction OnViewBegin(ViewNode node)
         {
             // maximize LOD to have complete geometry
-            node.LevelOfDetail = 8;
+            node.LevelOfDetail = ExportConstants.LEVEL_OF_DETAIL;
 
             return RenderNodeAction.Proceed;
         }

@@ -29,7 +29,7 @@ namespace CyviVex
             }
             else
             {
-                component.CategoryId = -2001370; //Picking entourage as default
+                component.CategoryId = (int)BuiltInCategory.OST_Entourage; //Picking entourage as default
             }
 
             if (element.Category?.Name != null)
