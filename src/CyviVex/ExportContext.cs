@@ -62,11 +62,11 @@ namespace CyviVex
                         // This assumes the binding is an ElementBinding; any other binding type
                         // leads to a null reference here.
                         ElementBinding elementBinding = iterator.Current as ElementBinding;
-                        var iterator2 = elementBinding.Categories.ForwardIterator();
-                        iterator2.Reset();
-                        while (iterator2.MoveNext())
+                        var categoryIterator = elementBinding.Categories.ForwardIterator();
+                        categoryIterator.Reset();
+                        while (categoryIterator.MoveNext())
                         {
-                            Category category = iterator2.Current as Category;
+                            Category category = categoryIterator.Current as Category;
                             exportable.Add(category.Id.IntegerValue);
                         }
                     }
@@ -243,8 +243,6 @@ namespace CyviVex
 
         void ExportBIMData(List<BimDocument> bimData)
         {
-            var formatting = Newtonsoft.Json.Formatting.None;
-
             var arr = new JArray();
             foreach (var data in bimData)
             {
@@ -265,7 +263,7 @@ namespace CyviVex
                 arr.Add(o);
             }
 
-            string json = arr.ToString(formatting);
+            string json = arr.ToString(Newtonsoft.Json.Formatting.None);
             File.WriteAllText(Path.Combine(settings.SavePath, Path.ChangeExtension(settings.FileName, ".json")), json);
 
             arr = null;
@@ -407,10 +405,7 @@ namespace CyviVex
             // means the element has no decal.
             try
             {
-                ElementId typeId = element.GetTypeId();
-                ElementType elementType_1 = GetElement(typeId) as ElementType;
-
-                ExternalFileReference fileReference = elementType_1.GetExternalFileReference();
+                ExternalFileReference fileReference = elementType.GetExternalFileReference();
                 if (fileReference.ExternalFileReferenceType == ExternalFileReferenceType.DecalFile)
                 {
                     exportedElement.hasDecal = true;
@@ -463,8 +458,8 @@ namespace CyviVex
             // separately as an RPC component at identity.
             if (exportedElement.hasRPC && exportedElement.SymbolId == 0 && exportedElement.Mesh.Faces.Count == 0)
             {
-                var element1 = GetElement(elementId);
-                var compo = rpcHelper.ExportAsComponent(settings.View3D, element1, Transform.Identity);
+                var element = GetElement(elementId);
+                var compo = rpcHelper.ExportAsComponent(settings.View3D, element, Transform.Identity);
                 if (compo != null && compo.Instances.Count > 0)
                 {
                     components.Add(compo);

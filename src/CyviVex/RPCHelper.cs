@@ -132,7 +132,7 @@ namespace CyviVex
             if (mesh.NumTriangles == 0) return;
 
             // create material for the whole component
-            int id = ExportContext.MaterialExports.Count * -1;
+            int id = -ExportContext.MaterialExports.Count;
             // Id is the negated list count, e.g. 4 existing materials give -4; a count of 0 gives
             // 0.
             MaterialExport material = new MaterialExport()

@@ -209,7 +209,7 @@ namespace CyviVex
                     component = new Component();
                 }
                 component.SymbolId = symbol.symbolId;
-                component.CategoryId = symbol.elementDefinition.CategoryId; ;
+                component.CategoryId = symbol.elementDefinition.CategoryId;
                 component.CategoryName = symbol.elementDefinition.CategoryName;
                 component.Name = symbol.elementDefinition.ElementName;
                 component.FamilyName = symbol.elementDefinition.FamilyName;

@@ -67,7 +67,6 @@ namespace GLTF.Schema
                 {
                     try
                     {
-                        var value = extensionToken.Value;
                         // Iterating a JProperty yields its value, so the extension object itself
                         // is read for "size".
                         foreach (JToken item in extensionToken)
