@@ -35,12 +35,12 @@ namespace CyviVex
             String buttonText = "View in BrilaTo";
             String tooltip = "Create a space from any 3D View";
             // The add-in's own assembly path, so Revit loads the command class from this same DLL.
-            String exeFolder = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            String assemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
             // The full class name must match ExportCommand's namespace and name exactly.
             PushButtonData pushButtonData = new PushButtonData("CyviVex_ExportCommand",
                                                                    buttonText,
-                                                                   exeFolder,
+                                                                   assemblyPath,
                                                                    "CyviVex.ExportCommand");
 
             pushButtonData.ToolTip = tooltip;
@@ -53,7 +53,7 @@ namespace CyviVex
 
             PushButtonData exportButtonData = new PushButtonData("CyviVex_ExportStandaloneCommand",
                                                                    "Export",
-                                                                   exeFolder,
+                                                                   assemblyPath,
                                                                    "CyviVex.ExportStandaloneCommand");
             exportButtonData.ToolTip = "Export the 3D view to a GLB file";
             exportButtonData.Image = pushButtonData.Image;

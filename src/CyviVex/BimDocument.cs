@@ -29,8 +29,8 @@ namespace CyviVex
             // language.
             SortedDictionary<string, Dictionary<string, string>> docs = new SortedDictionary<string, Dictionary<string, string>>();
 
-            var oparams = element.GetOrderedParameters();
-            foreach (var param in oparams)
+            var orderedParameters = element.GetOrderedParameters();
+            foreach (var param in orderedParameters)
             {
                 if (!excluded.Contains(param.Definition.ParameterGroup))
                 {
@@ -57,8 +57,8 @@ namespace CyviVex
             // step is skipped.
             if (elementType != null)
             {
-                var topt = elementType.GetOrderedParameters();
-                foreach (var param in topt)
+                var typeParameters = elementType.GetOrderedParameters();
+                foreach (var param in typeParameters)
                 {
                     if (!excluded.Contains(param.Definition.ParameterGroup))
                     {

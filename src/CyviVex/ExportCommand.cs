@@ -32,13 +32,13 @@ namespace CyviVex
             }
 
             // Get application and document objects
-            var mExtApplication = commandData.Application;
-            var mDocument = mExtApplication.ActiveUIDocument.Document;
+            var uiApplication = commandData.Application;
+            var document = uiApplication.ActiveUIDocument.Document;
 
-            var exportWindow = new ExportLinked(mDocument,
-                mExtApplication.ActiveAddInId.GetGUID().ToString(), commandData.Application);
+            var exportWindow = new ExportLinked(document,
+                uiApplication.ActiveAddInId.GetGUID().ToString(), commandData.Application);
 
-            var windowHandle = mExtApplication.MainWindowHandle;
+            var windowHandle = uiApplication.MainWindowHandle;
             var interopHelper = new WindowInteropHelper(exportWindow);
             // Owning the WPF window by Revit's main window keeps the dialog above Revit and modal
             // to it.

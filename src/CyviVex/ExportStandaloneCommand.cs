@@ -15,18 +15,18 @@ namespace CyviVex
         public Result Execute(ExternalCommandData commandData,
                           ref string message, Autodesk.Revit.DB.ElementSet elements)
         {
-            var mExtApplication = commandData.Application;
-            var mDocument = mExtApplication.ActiveUIDocument.Document;
+            var uiApplication = commandData.Application;
+            var document = uiApplication.ActiveUIDocument.Document;
 
-            var exportWindow = new ExportStandalone(mDocument,
-                mExtApplication.ActiveAddInId.GetGUID().ToString());
+            var exportWindow = new ExportStandalone(document,
+                uiApplication.ActiveAddInId.GetGUID().ToString());
 
             // Outside a 3D view the constructor has already told the user and closed the window,
             // and a closed window cannot be shown.
-            if (mDocument.ActiveView is View3D)
+            if (document.ActiveView is View3D)
             {
                 var interopHelper = new WindowInteropHelper(exportWindow);
-                interopHelper.Owner = mExtApplication.MainWindowHandle;
+                interopHelper.Owner = uiApplication.MainWindowHandle;
 
                 exportWindow.ShowDialog();
             }

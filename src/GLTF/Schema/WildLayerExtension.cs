@@ -56,9 +56,9 @@ namespace GLTF.Schema
                 jo.Add("layers", jsonlayers);
                 foreach (var layer in layers)
                 {
-                    var jsonmat = new JObject();
-                    jsonmat.Add("name", layer.name);
-                    jsonlayers.Add(jsonmat);
+                    var jsonlayer = new JObject();
+                    jsonlayer.Add("name", layer.name);
+                    jsonlayers.Add(jsonlayer);
                 }
 
             }

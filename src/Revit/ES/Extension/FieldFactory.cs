@@ -67,22 +67,22 @@ namespace Revit.ES.Extension
     {
         public FieldBuilder CreateField(SchemaBuilder schemaBuilder, PropertyInfo propertyInfo)
         {
-            FieldBuilder fieldBilder = null;
+            FieldBuilder fieldBuilder = null;
 
             if (propertyInfo.PropertyType.GetInterface("IRevitEntity") != null)
             {
                 var attributeExtractor = new AttributeExtractor<SchemaAttribute>();
-                fieldBilder = schemaBuilder.AddSimpleField(propertyInfo.Name, typeof(Entity));
+                fieldBuilder = schemaBuilder.AddSimpleField(propertyInfo.Name, typeof(Entity));
 
                 var schemaAttribute = attributeExtractor.GetAttribute(propertyInfo.PropertyType);
-                fieldBilder.SetSubSchemaGUID(schemaAttribute.GUID);
+                fieldBuilder.SetSubSchemaGUID(schemaAttribute.GUID);
             }
             else
             {
-                fieldBilder = schemaBuilder.AddSimpleField(propertyInfo.Name, propertyInfo.PropertyType);               
+                fieldBuilder = schemaBuilder.AddSimpleField(propertyInfo.Name, propertyInfo.PropertyType);               
             }
 
-            return fieldBilder;
+            return fieldBuilder;
         }
     }
 
@@ -90,26 +90,26 @@ namespace Revit.ES.Extension
     {
         public FieldBuilder CreateField(SchemaBuilder schemaBuilder, PropertyInfo propertyInfo)
         {
-            FieldBuilder fieldBilder = null;
+            FieldBuilder fieldBuilder = null;
 
             // The element type is the property type's first generic argument; for List<int> it is
             // int.
             var subType = propertyInfo.PropertyType.GetGenericArguments()[0];
             if (subType.GetInterface("IRevitEntity") != null)
             {
-                fieldBilder = schemaBuilder.AddArrayField(propertyInfo.Name, typeof(Entity));
+                fieldBuilder = schemaBuilder.AddArrayField(propertyInfo.Name, typeof(Entity));
 
                 var attributeExtractor = new AttributeExtractor<SchemaAttribute>();
                 var schemaAttribute = attributeExtractor.GetAttribute(subType);
 
-                fieldBilder.SetSubSchemaGUID(schemaAttribute.GUID);
+                fieldBuilder.SetSubSchemaGUID(schemaAttribute.GUID);
             }
             else
             {
-                fieldBilder = schemaBuilder.AddArrayField(propertyInfo.Name, subType);
+                fieldBuilder = schemaBuilder.AddArrayField(propertyInfo.Name, subType);
             }
 
-            return fieldBilder;
+            return fieldBuilder;
         }
     }
 
@@ -117,7 +117,7 @@ namespace Revit.ES.Extension
     {
         public FieldBuilder CreateField(SchemaBuilder schemaBuilder, PropertyInfo propertyInfo)
         {
-            FieldBuilder fieldBilder = null;
+            FieldBuilder fieldBuilder = null;
 
             // Key and value types come from the property type's own generic arguments, so they
             // must be in key, value order.
@@ -128,20 +128,20 @@ namespace Revit.ES.Extension
             // unchanged.
             if (valueType.GetInterface("IRevitEntity") != null)
             {
-                fieldBilder = schemaBuilder.AddMapField(propertyInfo.Name, keyType, typeof(Entity));
+                fieldBuilder = schemaBuilder.AddMapField(propertyInfo.Name, keyType, typeof(Entity));
 
                 var attributeExtractor = new AttributeExtractor<SchemaAttribute>();
                 var schemaAttribute = attributeExtractor.GetAttribute(valueType);
 
-                fieldBilder.SetSubSchemaGUID(schemaAttribute.GUID);
+                fieldBuilder.SetSubSchemaGUID(schemaAttribute.GUID);
             }
             else
             {
-                fieldBilder = schemaBuilder.AddMapField(propertyInfo.Name, keyType, valueType);
+                fieldBuilder = schemaBuilder.AddMapField(propertyInfo.Name, keyType, valueType);
             }
-            fieldBilder.NeedsSubSchemaGUID();
+            fieldBuilder.NeedsSubSchemaGUID();
 
-            return fieldBilder;
+            return fieldBuilder;
         }
     }
 }
