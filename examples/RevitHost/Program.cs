@@ -1,4 +1,4 @@
-// Example host: does Revit's part of the export (J5) with the Revit stand-in: builds a small model and exports its 3D view.
+// Example host: does Revit's part of the export with the Revit stand-in: builds a small model and exports its 3D view.
 using System;
 using System.IO;
 using Autodesk.Revit.DB;
