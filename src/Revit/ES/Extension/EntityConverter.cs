@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Revit.ES.Extension.Attributes;
 using Revit.ES.Extension.ElementExtensions;
 using System;
 using System.Collections;
@@ -40,7 +39,7 @@ namespace Revit.ES.Extension
             var type = revitEntity.GetType();
             var entity = new Entity(schemaCreator.CreateSchema(type));
 
-            foreach (var property in FieldProperties(type))
+            foreach (var property in SchemaCreator.FieldProperties(type))
             {
                 var value = property.GetValue(revitEntity);
                 if (value == null)
@@ -75,7 +74,7 @@ namespace Revit.ES.Extension
         {
             var revitEntity = Activator.CreateInstance(type);
 
-            foreach (var property in FieldProperties(type))
+            foreach (var property in SchemaCreator.FieldProperties(type))
             {
                 var field = entity.Schema.GetField(property.Name);
                 var propertyType = property.PropertyType;
@@ -135,11 +134,6 @@ namespace Revit.ES.Extension
         {
             var types = propertyType.IsGenericType ? propertyType.GetGenericArguments() : new[] { propertyType };
             return types.Select(t => typeof(IRevitEntity).IsAssignableFrom(t) ? typeof(Entity) : t).ToArray();
-        }
-
-        static IEnumerable<PropertyInfo> FieldProperties(Type type)
-        {
-            return type.GetProperties().Where(p => p.IsDefined(typeof(FieldAttribute), false));
         }
 
         static MethodInfo SetWrapper(int genericArguments)

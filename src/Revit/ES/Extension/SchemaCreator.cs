@@ -1,7 +1,9 @@
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Revit.ES.Extension.Attributes;
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace Revit.ES.Extension
 {
@@ -27,7 +29,7 @@ namespace Revit.ES.Extension
 
             var fieldFactory = new FieldFactory();
             var fieldExtractor = new AttributeExtractor<FieldAttribute>();
-            foreach (var property in type.GetProperties().Where(p => p.IsDefined(typeof(FieldAttribute), false)))
+            foreach (var property in FieldProperties(type))
             {
                 var fieldBuilder = fieldFactory.CreateField(schemaBuilder, property);
 
@@ -37,6 +39,14 @@ namespace Revit.ES.Extension
             }
 
             return schemaBuilder.Finish();
+        }
+
+        /// <summary>
+        /// The [Field] properties of the type: the schema's fields, and what EntityConverter copies.
+        /// </summary>
+        internal static IEnumerable<PropertyInfo> FieldProperties(Type type)
+        {
+            return type.GetProperties().Where(p => p.IsDefined(typeof(FieldAttribute), false));
         }
     }
 }
